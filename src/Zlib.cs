@@ -10,7 +10,7 @@ internal static partial class Module
   /// free it.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern sbyte* zlibVersion();
@@ -20,97 +20,97 @@ internal static partial class Module
   /// call and the matching end call.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflate(z_stream_s* strm, int flush);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflateEnd(z_stream_s* strm);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflate(z_stream_s* strm, int flush);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateEnd(z_stream_s* strm);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflateSetDictionary(z_stream_s* strm, byte* dictionary, uint dictLength);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflateCopy(z_stream_s* dest, z_stream_s* source);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflateReset(z_stream_s* strm);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflateParams(z_stream_s* strm, int level, int strategy);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern uint deflateBound(z_stream_s* strm, uint sourceLen);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflatePrime(z_stream_s* strm, int bits, int value);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateSetDictionary(z_stream_s* strm, byte* dictionary, uint dictLength);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateSync(z_stream_s* strm);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateCopy(z_stream_s* dest, z_stream_s* source);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateReset(z_stream_s* strm);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateBackEnd(z_stream_s* strm);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern uint zlibCompileFlags();
@@ -119,13 +119,13 @@ internal static partial class Module
   /// On entry destLen holds the capacity of dest; on return it holds the bytes actually written.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int compress(byte* dest, uint* destLen, byte* source, uint sourceLen);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int compress2(byte* dest, uint* destLen, byte* source, uint sourceLen, int level);
@@ -135,7 +135,7 @@ internal static partial class Module
   /// compress or compress2.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static extern uint compressBound(uint sourceLen);
@@ -145,7 +145,7 @@ internal static partial class Module
   /// fail rather than grow it.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int uncompress(byte* dest, uint* destLen, byte* source, uint sourceLen);
@@ -154,7 +154,7 @@ internal static partial class Module
   /// Passing the previous result as adler continues a running checksum across several buffers.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern uint adler32(uint adler, byte* buf, uint len);
@@ -164,7 +164,7 @@ internal static partial class Module
   /// large data can be fed in chunks.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern uint crc32(uint crc, byte* buf, uint len);
@@ -174,37 +174,37 @@ internal static partial class Module
   /// matches its own; a mismatch makes init fail.
   /// </summary>
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflateInit_(z_stream_s* strm, int level, sbyte* version, int stream_size);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateInit_(z_stream_s* strm, sbyte* version, int stream_size);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int deflateInit2_(z_stream_s* strm, int level, int method, int windowBits, int memLevel, int strategy, sbyte* version, int stream_size);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateInit2_(z_stream_s* strm, int windowBits, sbyte* version, int stream_size);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern int inflateBackInit_(z_stream_s* strm, int windowBits, byte* window, sbyte* version, int stream_size);
 
   [DllImport("zlib1.dll")]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+  [MethodImpl(MethodImplOptions.PreserveSig)]
   [SecurityCritical]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern sbyte* zError(int err);
@@ -213,12 +213,24 @@ internal static partial class Module
 namespace MivoTix.Compression
 {
   /// <summary>
-  /// Private constructor prevents instances; the class holds no members.
+  /// Private constructor prevents instances; the messages come from the resource file RS.resx
+  /// embedded in the library.
   /// </summary>
   internal sealed class RS
   {
+    private static readonly System.Resources.ResourceManager _resources =
+      new System.Resources.ResourceManager("MivoTix.Compression.RS", typeof(RS).Assembly);
+
     private RS()
     {
+    }
+
+    /// <summary>
+    /// Returns the named message, or null for an unknown name.
+    /// </summary>
+    internal static string GetResourceString(string name)
+    {
+      return _resources.GetString(name);
     }
   }
 
