@@ -519,15 +519,17 @@ namespace MivoTix.Compression
             parentDir = dir.Parent.FullName;
           else
             parentDir = ((DirectoryInfo)dir).FullName;
-          // A directory given without recursive adds nothing.
-          if(recursive)
+          // A directory given without recursive adds only its own files. A cancelled Filter event
+          // gives no list and cancels the whole Add.
           {
-            ArrayList files = this.BuildFileList(entry.FullPath);
+            IList files = recursive ? (IList)this.BuildFileList(entry.FullPath) : GetFilteredFileSystemInfos(dir, this._includeFilter, this._excludeFilter);
+            if(null == files)
+              return -1;
             ZipEntry fileEntry;
             for(count = 0; count < files.Count; count++)
             {
               info = (FileSystemInfo)files[count];
-              fileEntry = new ZipEntry(this, info.FullName, this._defaultCompressionLevel);
+              fileEntry = new ZipEntry(this, info.FullName, entry.CompressionLevel);
               fileEntry.FileName = this.GetEntryName(fileEntry.FullPath, parentDir);
               // Entries whose computed name is empty are skipped.
               if(fileEntry.FileName.Length > 0)
@@ -994,6 +996,8 @@ namespace MivoTix.Compression
             this._fhCD.Add(fh);
           }
         }
+        else
+          stream.Seek(offset, SeekOrigin.Begin);
 
         // Header offset is the current position of the stream minus the
         // beginning of the first local file header.
@@ -1210,8 +1214,8 @@ namespace MivoTix.Compression
         baseFull += System.IO.Path.DirectorySeparatorChar;
       string targetFull = System.IO.Path.GetFullPath(filename);
       // GetFullPath resolves ".." segments first, so a name like ..\x.txt is judged by where it
-      // actually lands. The comparison ignores case.
-      return targetFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
+      // actually lands. The comparison ignores case on Windows only.
+      return targetFull.StartsWith(baseFull, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
     }
 
     private void RemoveEntry(Stream stream, ZipEntry entry)
@@ -1329,9 +1333,9 @@ namespace MivoTix.Compression
           // compare it.
           StreamUtilities.StreamChecksum(inflater, crc, entry.UncompressedSize);
 
-          // The test compares against the CRC stored in the local header, while extraction
-          // compares against the entry's CRC32.
-          if(crc.Checksum != lfh.CRC32)
+          // The test compares against the entry's CRC32, as extraction does; the local header
+          // holds 0 for an entry with a data descriptor.
+          if(crc.Checksum != entry.CRC32)
             throw new ZipBadCrc32Exception(crc.Checksum, entry);
 
         }
@@ -1389,7 +1393,8 @@ namespace MivoTix.Compression
       for(int i = 0; i < dirList.Length; i++)
       {
         DirectoryInfo dirInfo = (DirectoryInfo)dirList[i];
-        this.BuildFilteredFileList(dirInfo, include, exclude, filteredList);
+        if(null == this.BuildFilteredFileList(dirInfo, include, exclude, filteredList))
+          return null;
       }
 
       // now process the file list. process the new include list first
@@ -1409,6 +1414,9 @@ namespace MivoTix.Compression
       {
         foreach(string excFilter in exclude.Split(System.IO.Path.PathSeparator))
         {
+          // An empty pattern would match every file, so it is skipped, as FilterFiles does.
+          if(excFilter.Length == 0)
+            continue;
           // match files based on individual exclude filter in the list
           FileInfo[] moreFiles = info.GetFiles(excFilter);
           for(int i = 0; i < moreFiles.Length; i++)
@@ -1429,9 +1437,11 @@ namespace MivoTix.Compression
         filteredList.AddRange(fileList);
         // Filter is raised only when the include patterns matched something in this folder, even
         // if exclusion then removed every match. The count passed is the running size of the whole
-        // list, folders included.
+        // list, folders included. A handler that sets Cancel makes the list null.
         ZipFilterEventArgs filterArgs = new ZipFilterEventArgs(info.FullName, (FileSystemInfo[])fileList.ToArray(typeof(FileSystemInfo)), filteredList.Count);
         this.OnZipFilter(filterArgs);
+        if(filterArgs.Cancel)
+          return null;
       }
 
 			return filteredList;
