@@ -35,11 +35,6 @@ namespace MivoTix.Compression
         /// <param name="file">Path of the file or folder.</param>
         void Initialize(string file)
         {
-            if (!File.Exists(file) && !Directory.Exists(file))
-            {
-                throw new FileNotFoundException(null, file);
-            }
-
             _fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(file));
             _fileName = _fullPath;
             _fileAttributes = File.GetAttributes(_fullPath);

@@ -12,7 +12,7 @@ using SIC = System.IO.Compression;
 namespace MivoTix.Compression.Tests
 {
   /// <summary>
-  /// One test for each job of shared/jobs.md.
+  /// One test for each job the library offers, as the README lists them.
   /// </summary>
   public class JobTests : ScratchTest
   {
@@ -40,6 +40,8 @@ namespace MivoTix.Compression.Tests
           Assert.Equal(level, entry.CompressionLevel);
         }
       }
+      using (var zip = new ZipArchive(PathOf("none.zip"), FileMode.Create))
+        Assert.Equal($"Could not find file '{PathOf("nothere.txt")}'.", Assert.Throws<FileNotFoundException>(() => zip.Add(PathOf("nothere.txt"))).Message);
     }
 
     [Fact]
