@@ -41,7 +41,7 @@ namespace MivoTix.Compression
 			{
 				return (ushort)(null != FileName ? FileName.Length : 0) + 
 					(ushort)(null != ExtraField ? ExtraField.Length : 0) + 
-					(ushort)(null != FileComment ? FileComment.Length : 0) + 34;
+					(ushort)(null != FileComment ? FileComment.Length : 0) + 46;
 			}
 		}
 
