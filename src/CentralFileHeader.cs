@@ -95,7 +95,7 @@ namespace MivoTix.Compression
 				throw(new ArgumentException("obj is not an object of type CentralFileHeader."));
 			}
 			// Orders headers by local header offset, so sorting follows the layout of the archive.
-			return (int)(OffsetLocalHeader - ((CentralFileHeader)obj).OffsetLocalHeader);
+			return OffsetLocalHeader.CompareTo(((CentralFileHeader)obj).OffsetLocalHeader);
 		}
 
 		#endregion

@@ -616,8 +616,11 @@ namespace MivoTix.Compression
           if(!list.Contains(entry))
           {
             list.Add(entry);
+            // A child already queued, through a folder named before its parent, is queued once.
             if(recursive)
-              list.AddRange(this.GetChildrensOf(entry));
+              foreach(ZipEntry child in this.GetChildrensOf(entry))
+                if(!list.Contains(child))
+                  list.Add(child);
           }
         }
       }

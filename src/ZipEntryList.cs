@@ -27,10 +27,7 @@ namespace MivoTix.Compression
 				throw new System.ArgumentException("Object y is not an instance of type ZipEntry");
 			}
 			// Entries are ordered by local header offset, which follows their order in the file.
-			// Convert.ToInt32 throws OverflowException when two offsets differ by more than the
-			// Int32 range.
-			return (System.Convert.ToInt32(((ZipEntry)x).ArchiveFileOffset -
-				((ZipEntry)y).ArchiveFileOffset));
+			return (((ZipEntry)x).ArchiveFileOffset.CompareTo(((ZipEntry)y).ArchiveFileOffset));
 		}
 	}
 

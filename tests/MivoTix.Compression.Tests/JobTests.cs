@@ -143,6 +143,28 @@ namespace MivoTix.Compression.Tests
         Assert.True(zip.Test());
       }
       Assert.Equal(new Dictionary<string, string> { ["f1.txt"] = "file 1", ["f0.txt"] = "file 0" }, ReadBack(zipPath));
+
+      // A folder named after one of its own subfolders.
+      using (var zip = new ZipArchive(MakeArchive(), FileMode.Open))
+      {
+        zip.Remove(new[] { "data/sub/", "data/" }, true);
+        Assert.Empty(Names(zip));
+      }
+
+      // Remove sorts by local header offset; these two lie 3 GB apart in a sparse file.
+      using (var far = new FileStream(PathOf("far.bin"), FileMode.Create))
+      {
+        byte[] bytes = File.ReadAllBytes(zipPath);
+        far.Write(bytes);
+        far.Position = 3L << 30;
+        far.Write(bytes);
+        far.Position = 0;
+        var first = new ZipEntry(far);
+        far.Position = 3L << 30;
+        var last = new ZipEntry(far);
+        var comparer = new ZipEntryLocalFileHeaderComparer();
+        Assert.True(comparer.Compare(first, last) < 0 && comparer.Compare(last, first) > 0);
+      }
     }
 
     [Fact]
