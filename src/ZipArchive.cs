@@ -286,11 +286,15 @@ namespace MivoTix.Compression
       }
 
       // InternalAdd leaves the central directory overwritten by entry data, so Update must follow
-      // it. Update also runs after an abort or a cancel, covering the entries added so far, but it
-      // does not run when InternalAdd throws.
-      int fileIndex = this.InternalAdd(this.GetArchiveStream(), entries, recursive);
-      this.Update();
-      return fileIndex;
+      // it. Update also runs after an abort, a cancel or a throw, covering the entries added so far.
+      try
+      {
+        return this.InternalAdd(this.GetArchiveStream(), entries, recursive);
+      }
+      finally
+      {
+        this.Update();
+      }
     }
 
     public int Add(string[] files, CompressionLevel level)
@@ -318,9 +322,14 @@ namespace MivoTix.Compression
       ZipEntry entry = new ZipEntry(this, file, level);
       entries[0] = entry;
 
-      int fileIndex = this.InternalAdd(this.GetArchiveStream(), entries, recursive);
-      this.Update();
-      return fileIndex;
+      try
+      {
+        return this.InternalAdd(this.GetArchiveStream(), entries, recursive);
+      }
+      finally
+      {
+        this.Update();
+      }
     }
 
     public int Add(string file, CompressionLevel level)
@@ -357,8 +366,14 @@ namespace MivoTix.Compression
         entries[i] = (ZipEntry)this._zipEntries[index];
       }
 
-      this.InternalRemove(this.GetArchiveStream(), entries, recursive);
-      this.Update();
+      try
+      {
+        this.InternalRemove(this.GetArchiveStream(), entries, recursive);
+      }
+      finally
+      {
+        this.Update();
+      }
     }
 
     public void Remove(string[] files)
@@ -380,8 +395,14 @@ namespace MivoTix.Compression
       ZipEntry entry = (ZipEntry)this._zipEntries[index];
       entries[0] = entry;
 
-      this.InternalRemove(this.GetArchiveStream(), entries, recursive);
-      this.Update();
+      try
+      {
+        this.InternalRemove(this.GetArchiveStream(), entries, recursive);
+      }
+      finally
+      {
+        this.Update();
+      }
     }
 
     public void Remove(string file)

@@ -156,11 +156,16 @@ namespace MivoTix.Compression
 			list[0] = entry;
 			// The entry is wrapped in a one element array because InternalAdd takes a list of
 			// entries.
-			int filesAdded = this._archive.InternalAdd(archiveStream, list, recursive);
-			// Update runs after every add, so adding many entries one at a time rewrites the
-			// archive each time.
-			this._archive.Update();
-			return (filesAdded);
+			// Update runs after every add, even one that throws, so adding many entries one at a
+			// time rewrites the archive each time.
+			try
+			{
+				return (this._archive.InternalAdd(archiveStream, list, recursive));
+			}
+			finally
+			{
+				this._archive.Update();
+			}
 		}
 
 		/// <summary>
@@ -193,9 +198,16 @@ namespace MivoTix.Compression
 
 			ZipEntry[] list = new ZipEntry[1];
 			list[0] = entry;
-			// Update follows the removal so the archive reflects the new entry set.
-			this._archive.InternalRemove(archiveStream, list, recursive);
-			this._archive.Update();
+			// Update follows the removal, even one that throws, so the archive reflects the new
+			// entry set.
+			try
+			{
+				this._archive.InternalRemove(archiveStream, list, recursive);
+			}
+			finally
+			{
+				this._archive.Update();
+			}
 		}
 
 		/// <summary>

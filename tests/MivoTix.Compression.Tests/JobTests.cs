@@ -206,6 +206,17 @@ namespace MivoTix.Compression.Tests
         var error = Assert.Throws<ZipException>(() => zip.ExtractTo(PathOf("missing/dest")));
         Assert.Same(zip.Entries[0], error.Entry);
       }
+
+      // An add that throws from Fail still leaves a readable archive: q1 is added, then q0 is
+      // emptied under it.
+      string[] more = Enumerable.Range(0, 2).Select(i => Write("in/q" + i + ".txt", string.Concat(Enumerable.Range(0, 20).Select(_ => Guid.NewGuid())))).ToArray();
+      using (var zip = new ZipArchive(zipPath, FileMode.Open))
+      {
+        zip.Progress += (sender, e) => File.WriteAllText(more[0], "");
+        zip.Fail += (sender, e) => e.ThrowException = true;
+        Assert.Throws<ZipException>(() => zip.Add(more));
+      }
+      Assert.Equal(new[] { "p1.txt", "p2.txt", "q1.txt" }, ReadBack(zipPath).Keys.Order());
     }
 
     [Fact]
