@@ -579,9 +579,11 @@ namespace MivoTix.Compression
             {
                 // The header is written again in place with the real sizes and checksum. It has
                 // the same length as the first header, so the data after it is not overwritten.
-                // The stream is left at the end of that header, not at the end of the data.
+                // The stream is then put back at the end of the data.
+                long endPosition = outStream.Position;
                 outStream.Seek(startPosition, SeekOrigin.Begin);
                 this.WriteLocalFileHeader(outStream);
+                outStream.Seek(endPosition, SeekOrigin.Begin);
             }
             else
             {
