@@ -16,14 +16,19 @@ namespace MivoTix.Compression
       get { return 12; }
     }
 
+    internal const uint DATADESCRIPTORMAGIC = 0x08074b50;
+
     /// <summary>
     /// Fields are read in the order CRC32, compressed size, uncompressed size, matching Write;
-    /// BinaryReader uses little-endian order.
+    /// BinaryReader uses little-endian order. Other tools put a signature before them, which is
+    /// skipped.
     /// </summary>
     internal void Read(Stream stream)
     {
       var reader = new BinaryReader(stream);
       CRC32 = reader.ReadUInt32();
+      if(DATADESCRIPTORMAGIC == CRC32)
+        CRC32 = reader.ReadUInt32();
       CompressedSize = reader.ReadUInt32();
       UncompressedSize = reader.ReadUInt32();
     }

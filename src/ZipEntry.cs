@@ -177,10 +177,18 @@ namespace MivoTix.Compression
             this._offsetLocalHeader = position;
             this._localFileHeader = localHeader;
             this.Initialize(localHeader);
-            // The descriptor is read right after the header, so this only holds when the stream is
-            // already positioned at the descriptor; no compressed bytes are skipped here.
+            // The descriptor follows the compressed data, whose end the inflater finds. Stored data
+            // marks no end, so there the descriptor is read right after the header, as for an
+            // empty entry.
             if (true == this.HasDataDescriptor)
             {
+                if (ZipCompressionMethod.Deflate == this._compressionMethod)
+                {
+                    ZStream inflater = new ZStream(stream, CompressionMode.Decompress, this._compressionLevel, CompressionStrategy.DefaultStrategy, -15);
+                    inflater.CopyTo(Stream.Null);
+                    stream.Seek(inflater.Position, SeekOrigin.Begin);
+                    inflater.Close();
+                }
                 DataDescriptor dataDescriptor = ReadDataDescriptor(stream);
                 this._crc32 = dataDescriptor.CRC32;
                 this._compressedSize = dataDescriptor.CompressedSize;

@@ -234,6 +234,11 @@ namespace MivoTix.Compression.Tests
       Assert.Equal(5, entry.UncompressedSize);
       Assert.Equal(new CRC32(Encoding.ASCII.GetBytes("alpha")).Checksum, entry.CRC32);
       Assert.Equal(offset, entry.ArchiveFileOffset);
+
+      // Info-ZIP's data descriptor follows the compressed data.
+      using var infozip = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Data", "infozip.zip"));
+      var described = new ZipEntry(infozip);
+      Assert.Equal((0x7B9B5C68u, 22L, 20L), (described.CRC32, described.CompressedSize, described.UncompressedSize));
     }
 
     [Fact]
