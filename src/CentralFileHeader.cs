@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Runtime.InteropServices;
 
 namespace MivoTix.Compression
 {
@@ -101,7 +100,7 @@ namespace MivoTix.Compression
 		#endregion
 
 		#region Public Methods
-		public void Read(Stream stream, [MarshalAs(UnmanagedType.U1)] bool signature)
+		public void Read(Stream stream, bool signature)
 		{
 			// Read directly from the stream.
 			BinaryReader reader = new BinaryReader(stream);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Runtime.InteropServices;
 
 namespace MivoTix.Compression
 {
@@ -63,7 +62,7 @@ namespace MivoTix.Compression
 			return ret;
 		}
 
-		internal void Read(Stream stream, [MarshalAs(UnmanagedType.U1)] bool signature)
+		internal void Read(Stream stream, bool signature)
 		{
 			// Read directly from the stream.
 			BinaryReader reader = new BinaryReader(stream);

@@ -363,7 +363,7 @@ namespace MivoTix.Compression
         index = this._zipEntries.IndexOf(files[i]);
         if(-1 == index)
           throw new ZipException(RS.GetResourceString("Zip EntryNotFound"));
-        entries[i] = (ZipEntry)this._zipEntries[index];
+        entries[i] = this._zipEntries[index];
       }
 
       try
@@ -392,7 +392,7 @@ namespace MivoTix.Compression
         throw new ZipException(RS.GetResourceString("Zip EntryNotFound"));
 
       ZipEntry[] entries = new ZipEntry[1];
-      ZipEntry entry = (ZipEntry)this._zipEntries[index];
+      ZipEntry entry = this._zipEntries[index];
       entries[0] = entry;
 
       try
@@ -424,7 +424,7 @@ namespace MivoTix.Compression
       if(index == -1)
         throw new ZipException(RS.GetResourceString("Zip EntryNotFound"));
 
-      ZipEntry entry = (ZipEntry)this._zipEntries[index];
+      ZipEntry entry = this._zipEntries[index];
       this.InternalExtractTo(this.GetArchiveStream(), entry, path, recursive);
 		}
 
@@ -452,7 +452,7 @@ namespace MivoTix.Compression
       if(index == -1)
         throw new ZipException(RS.GetResourceString("Zip EntryNotFound"));
 
-      ZipEntry entry = (ZipEntry)this._zipEntries[index];
+      ZipEntry entry = this._zipEntries[index];
 
       return this.InternalTest(this.GetArchiveStream(), entry, recursive);
     }
@@ -539,7 +539,7 @@ namespace MivoTix.Compression
           if(null != dir.Parent)
             parentDir = dir.Parent.FullName;
           else
-            parentDir = ((DirectoryInfo)dir).FullName;
+            parentDir = dir.FullName;
           // A directory given without recursive adds only its own files. A cancelled Filter event
           // gives no list and cancels the whole Add.
           {
@@ -649,8 +649,8 @@ namespace MivoTix.Compression
       // Sorting by local header position lets the loop below find runs of entries that sit next to
       // each other in the collection. Each run is then removed with a single shift of the data
       // that follows it.
-      ZipEntryLocalFileHeaderComparer compareMe = new ZipEntryLocalFileHeaderComparer();
-      list.Sort(compareMe);
+      ZipEntryLocalFileHeaderComparer comparer = new ZipEntryLocalFileHeaderComparer();
+      list.Sort(comparer);
 
       i = 0;
       while(i < list.Count)
@@ -1005,7 +1005,7 @@ namespace MivoTix.Compression
         if(zipEntryCount > 0)
         {
           // Get the local file header entry offset
-          ZipEntry lastEntry = (ZipEntry)this._zipEntries[zipEntryCount-1];
+          ZipEntry lastEntry = this._zipEntries[zipEntryCount-1];
           // The directory goes right after the last entry's data and replaces the previous one in
           // place. For a last entry at offset 1000 with 500 bytes, the directory starts at 1500.
           offset = lastEntry.ArchiveFileSize + lastEntry.ArchiveFileOffset;
@@ -1015,7 +1015,7 @@ namespace MivoTix.Compression
           stream.Seek(offset, SeekOrigin.Begin);
           for(int i = 0; i < zipEntryCount; i++)
           {
-            CentralFileHeader fh = new CentralFileHeader((ZipEntry)this._zipEntries[i]);
+            CentralFileHeader fh = new CentralFileHeader(this._zipEntries[i]);
             fh.Write(stream);
             this._fhCD.Add(fh);
           }
@@ -1030,13 +1030,11 @@ namespace MivoTix.Compression
         // Create, populate, and then write the end of central directory header
         // to the end of the stream.  This is our zip archive directory structure.
         EndOfCentralDirectory cd = new EndOfCentralDirectory();
-        string comment = this._archiveComment;
-        cd.ArchiveComment = comment;
+        cd.ArchiveComment = this._archiveComment;
         cd.DiskNumber = 0;
         cd.DiskNumberStartCD = 0;
-        ushort temp = (ushort)zipEntryCount;
-        cd.ThisDiskEntriesCD = temp;
-        cd.TotalEntriesCD = temp;
+        cd.ThisDiskEntriesCD = (ushort)zipEntryCount;
+        cd.TotalEntriesCD = (ushort)zipEntryCount;
         cd.SizeCD = (uint)cdOffset;
         cd.OffsetCD = (uint)offset;
         cd.Write(stream);
@@ -1065,7 +1063,7 @@ namespace MivoTix.Compression
       index = this._zipEntries.Count;
       if(index > 0)
       {
-        lastEntry = (ZipEntry)this._zipEntries[index-1];
+        lastEntry = this._zipEntries[index-1];
         // New data starts where the last entry's data ends, on top of the central directory
         // written by the previous Update. The archive has a directory again only once Update
         // rewrites it. A last entry at offset 100 with 50 bytes gives a new offset of 150.
@@ -1264,8 +1262,8 @@ namespace MivoTix.Compression
         // array.
         for(int i = index + 1; i < this._zipEntries.Count; i++)
         {
-          ZipEntry tmpEntry = (ZipEntry)this._zipEntries[i];
-          long movedBytes = (long)StreamUtilities.StreamCopy(stream, tmpEntry.ArchiveFileOffset, stream, fileOffset, tmpEntry.ArchiveFileSize);
+          ZipEntry tmpEntry = this._zipEntries[i];
+          long movedBytes = StreamUtilities.StreamCopy(stream, tmpEntry.ArchiveFileOffset, stream, fileOffset, tmpEntry.ArchiveFileSize);
           tmpEntry.SetArchiveFileOffset(fileOffset);
           fileOffset += movedBytes;
         }
@@ -1310,7 +1308,7 @@ namespace MivoTix.Compression
         // array.
         for(int i = lastIndex + 1; i < this._zipEntries.Count; i++)
         {
-          ZipEntry movedEntry = (ZipEntry)this._zipEntries[i];
+          ZipEntry movedEntry = this._zipEntries[i];
           movedBytes = StreamUtilities.StreamCopy(stream, movedEntry.ArchiveFileOffset, stream, fileOffset, movedEntry.ArchiveFileSize);
           movedEntry.SetArchiveFileOffset(fileOffset);
           fileOffset += movedBytes;
@@ -1416,7 +1414,7 @@ namespace MivoTix.Compression
 
       for(int i = 0; i < dirList.Length; i++)
       {
-        DirectoryInfo dirInfo = (DirectoryInfo)dirList[i];
+        DirectoryInfo dirInfo = dirList[i];
         if(null == this.BuildFilteredFileList(dirInfo, include, exclude, filteredList))
           return null;
       }
@@ -1445,7 +1443,7 @@ namespace MivoTix.Compression
           FileInfo[] moreFiles = info.GetFiles(excFilter);
           for(int i = 0; i < moreFiles.Length; i++)
           {
-            FileSystemInfo moreFileInfo = (FileSystemInfo)moreFiles[i];
+            FileSystemInfo moreFileInfo = moreFiles[i];
             for(int j = 0; j < fileList.Count; j++)
             {
               FileSystemInfo fileInfo = (FileSystemInfo)fileList[j];
@@ -1489,11 +1487,11 @@ namespace MivoTix.Compression
       {
         // Now filter by the exclude filter with the same method
         // as the include filter.
-        foreach(FileSystemInfo job in FilterFiles(info, exclude))
+        foreach(FileSystemInfo excluded in FilterFiles(info, exclude))
         {
           for(int i = 0; i < toInclude.Count; i++)
           {
-            if(((FileSystemInfo)toInclude[i]).FullName == job.FullName)
+            if(((FileSystemInfo)toInclude[i]).FullName == excluded.FullName)
             {
               toInclude.RemoveAt(i);
               break;

@@ -563,7 +563,7 @@ namespace MivoTix.Compression
                         CompressionStrategy.Filtered, -15, crc32Check);
                     // Exactly UncompressedSize bytes are copied, so that value must match the file
                     // length when the entry is written.
-                    StreamUtilities.StreamCopy(compressFile, (Stream)zstreamCompress, this.UncompressedSize);
+                    StreamUtilities.StreamCopy(compressFile, zstreamCompress, this.UncompressedSize);
                     // The compressor must be closed before CompressedLength and the checksum are
                     // read, so the final compressed bytes are counted.
                     zstreamCompress.Close();
@@ -613,7 +613,6 @@ namespace MivoTix.Compression
             _fullPath = _fileName;
             _comment = "";
             _versionNeeded = (short)fh.VersionNeeded;
-            _comment = "";
             _flags = (short)fh.Flags;
             _crc32 = fh.CRC32;
             _uncompressedSize = fh.UncompressedSize;
@@ -629,8 +628,7 @@ namespace MivoTix.Compression
                 throw new ZipException(RS.GetResourceString("Zip NoEncryption"));
             }
 
-            ZipCompressionMethod compressionMethod = GetCompressionMethod(fh.CompressionMethod);
-            _compressionMethod = compressionMethod;
+            _compressionMethod = GetCompressionMethod(fh.CompressionMethod);
 
             // Bits 1 and 2 of the flags are only read as a level for non-stored entries; stored
             // entries always report None.
