@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal static partial class Module
+internal static partial class NativeMethods
 {
   /// <summary>
   /// Returns a pointer to a null-terminated string owned by the native library; callers must not
@@ -249,7 +249,7 @@ namespace MivoTix.Compression
     /// </summary>
     public static unsafe string Version
     {
-      get { return new string(Module.zlibVersion()); }
+      get { return new string(NativeMethods.zlibVersion()); }
     }
 
     /// <summary>
@@ -258,117 +258,117 @@ namespace MivoTix.Compression
     /// </summary>
     internal static unsafe sbyte* zlibVersion()
     {
-      return Module.zlibVersion();
+      return NativeMethods.zlibVersion();
     }
 
     internal static unsafe int deflate(z_stream_s* stream, int flush)
     {
-      return Module.deflate(stream, flush);
+      return NativeMethods.deflate(stream, flush);
     }
 
     internal static unsafe int deflateEnd(z_stream_s* stream)
     {
-      return Module.deflateEnd(stream);
+      return NativeMethods.deflateEnd(stream);
     }
 
     internal static unsafe int inflate(z_stream_s* stream, int flush)
     {
-      return Module.inflate(stream, flush);
+      return NativeMethods.inflate(stream, flush);
     }
 
     internal static unsafe int inflateEnd(z_stream_s* stream)
     {
-      return Module.inflateEnd(stream);
+      return NativeMethods.inflateEnd(stream);
     }
 
     internal static unsafe int deflateSetDictionary(z_stream_s* stream, byte* dictionary, uint dictLength)
     {
-      return Module.deflateSetDictionary(stream, dictionary, dictLength);
+      return NativeMethods.deflateSetDictionary(stream, dictionary, dictLength);
     }
 
     internal static unsafe int deflateCopy(z_stream_s* dest, z_stream_s* source)
     {
-      return Module.deflateCopy(dest, source);
+      return NativeMethods.deflateCopy(dest, source);
     }
 
     internal static unsafe int deflateReset(z_stream_s* stream)
     {
-      return Module.deflateReset(stream);
+      return NativeMethods.deflateReset(stream);
     }
 
     internal static unsafe int deflateParams(z_stream_s* stream, int level, int strategy)
     {
-      return Module.deflateParams(stream, level, strategy);
+      return NativeMethods.deflateParams(stream, level, strategy);
     }
 
     internal static unsafe uint deflateBound(z_stream_s* stream, uint sourceLen)
     {
-      return Module.deflateBound(stream, sourceLen);
+      return NativeMethods.deflateBound(stream, sourceLen);
     }
 
     internal static unsafe int deflatePrime(z_stream_s* stream, int bits, int value)
     {
-      return Module.deflatePrime(stream, bits, value);
+      return NativeMethods.deflatePrime(stream, bits, value);
     }
 
     internal static unsafe int inflateSetDictionary(z_stream_s* stream, byte* dictionary, uint dictLength)
     {
-      return Module.inflateSetDictionary(stream, dictionary, dictLength);
+      return NativeMethods.inflateSetDictionary(stream, dictionary, dictLength);
     }
 
     internal static unsafe int inflateSync(z_stream_s* stream)
     {
-      return Module.inflateSync(stream);
+      return NativeMethods.inflateSync(stream);
     }
 
     internal static unsafe int inflateCopy(z_stream_s* dest, z_stream_s* source)
     {
-      return Module.inflateCopy(dest, source);
+      return NativeMethods.inflateCopy(dest, source);
     }
 
     internal static unsafe int inflateReset(z_stream_s* stream)
     {
-      return Module.inflateReset(stream);
+      return NativeMethods.inflateReset(stream);
     }
 
     internal static unsafe int inflateBackEnd(z_stream_s* stream)
     {
-      return Module.inflateBackEnd(stream);
+      return NativeMethods.inflateBackEnd(stream);
     }
 
     internal static uint zlibCompileFlags()
     {
-      return Module.zlibCompileFlags();
+      return NativeMethods.zlibCompileFlags();
     }
 
     internal static unsafe int compress(byte* dest, uint* destLen, byte* source, uint sourceLen)
     {
-      return Module.compress(dest, destLen, source, sourceLen);
+      return NativeMethods.compress(dest, destLen, source, sourceLen);
     }
 
     internal static unsafe int compress2(byte* dest, uint* destLen, byte* source, uint sourceLen, int level)
     {
-      return Module.compress2(dest, destLen, source, sourceLen, level);
+      return NativeMethods.compress2(dest, destLen, source, sourceLen, level);
     }
 
     internal static uint compressBound(uint sourceLen)
     {
-      return Module.compressBound(sourceLen);
+      return NativeMethods.compressBound(sourceLen);
     }
 
     internal static unsafe int uncompress(byte* dest, uint* destLen, byte* source, uint sourceLen)
     {
-      return Module.uncompress(dest, destLen, source, sourceLen);
+      return NativeMethods.uncompress(dest, destLen, source, sourceLen);
     }
 
     internal static unsafe uint adler32(uint adler, byte* buf, uint len)
     {
-      return Module.adler32(adler, buf, len);
+      return NativeMethods.adler32(adler, buf, len);
     }
 
     internal static unsafe uint crc32(uint crc, byte* buf, uint len)
     {
-      return Module.crc32(crc, buf, len);
+      return NativeMethods.crc32(crc, buf, len);
     }
 
     /// <summary>
@@ -377,12 +377,12 @@ namespace MivoTix.Compression
     /// </summary>
     internal static unsafe int deflateInit_(z_stream_s* stream, int level, sbyte* version, int stream_size)
     {
-      return Module.deflateInit_(stream, level, version, stream_size);
+      return NativeMethods.deflateInit_(stream, level, version, stream_size);
     }
 
     internal static unsafe int inflateInit_(z_stream_s* stream, sbyte* version, int stream_size)
     {
-      return Module.inflateInit_(stream, version, stream_size);
+      return NativeMethods.inflateInit_(stream, version, stream_size);
     }
 
     /// <summary>
@@ -391,17 +391,17 @@ namespace MivoTix.Compression
     /// </summary>
     internal static unsafe int deflateInit2_(z_stream_s* stream, int level, int method, int windowBits, int memLevel, int strategy, sbyte* version, int stream_size)
     {
-      return Module.deflateInit2_(stream, level, method, windowBits, memLevel, strategy, version, stream_size);
+      return NativeMethods.deflateInit2_(stream, level, method, windowBits, memLevel, strategy, version, stream_size);
     }
 
     internal static unsafe int inflateInit2_(z_stream_s* stream, int windowBits, sbyte* version, int stream_size)
     {
-      return Module.inflateInit2_(stream, windowBits, version, stream_size);
+      return NativeMethods.inflateInit2_(stream, windowBits, version, stream_size);
     }
 
     internal static unsafe int inflateBackInit_(z_stream_s* stream, int windowBits, byte* window, sbyte* version, int stream_size)
     {
-      return Module.inflateBackInit_(stream, windowBits, window, version, stream_size);
+      return NativeMethods.inflateBackInit_(stream, windowBits, window, version, stream_size);
     }
 
     /// <summary>
@@ -409,7 +409,7 @@ namespace MivoTix.Compression
     /// </summary>
     internal static unsafe sbyte* zError(int err)
     {
-      return Module.zError(err);
+      return NativeMethods.zError(err);
     }
   }
 }

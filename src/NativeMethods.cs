@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal static partial class Module
+internal static partial class NativeMethods
 {
   [DllImport("kernel32", SetLastError = true)]
   [SecurityCritical]
@@ -22,12 +22,12 @@ internal static partial class Module
   {
     // Allocates items*size bytes on the process heap with no zeroing flag, so the memory is not
     // cleared; the product is uint and can wrap when large.
-    return Module.HeapAlloc(Module.GetProcessHeap(), 0, items*size);
+    return NativeMethods.HeapAlloc(NativeMethods.GetProcessHeap(), 0, items*size);
   }
 
   public static unsafe void zcfree(void* opaque, void* ptr)
   {
     // Frees a block returned by zcalloc; the opaque pointer is ignored by both.
-    Module.HeapFree(Module.GetProcessHeap(), 0, ptr);
+    NativeMethods.HeapFree(NativeMethods.GetProcessHeap(), 0, ptr);
   }
 }

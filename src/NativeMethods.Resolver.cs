@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-internal static partial class Module
+internal static partial class NativeMethods
 {
   /// <summary>
   /// Off Windows the DllImport name "zlib1.dll" is resolved to the system's zlib; on Windows
@@ -12,7 +12,7 @@ internal static partial class Module
   [ModuleInitializer]
   internal static void RegisterZlibResolver()
   {
-    NativeLibrary.SetDllImportResolver(typeof(Module).Assembly, ResolveZlib);
+    NativeLibrary.SetDllImportResolver(typeof(NativeMethods).Assembly, ResolveZlib);
   }
 
   private static IntPtr ResolveZlib(string libraryName, Assembly assembly, DllImportSearchPath? searchPath)
